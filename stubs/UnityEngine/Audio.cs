@@ -13,7 +13,8 @@ namespace UnityEngine
     public class AudioClip : Object
     {
         public float length { get; private set; }
-        public static AudioClip Create(string name, float length) => new AudioClip { name = name, length = length };
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
+            new AudioClip { name = name, length = (float)lengthSamples / frequency };
     }
 
     public class AudioSource : Behaviour
@@ -71,7 +72,7 @@ namespace UnityEngine.Networking
                     else if (type == AudioType.OGGVORBIS) using (var ogg = new VorbisReader(file, false)) seconds = ogg.TotalTime.TotalSeconds;
                     else using (var wav = new WaveFileReader(file)) seconds = wav.TotalTime.TotalSeconds;
                 if (!(seconds > 0)) throw new InvalidDataException("no audio data");
-                clip = AudioClip.Create(Path.GetFileName(path), (float)seconds);
+                clip = AudioClip.Create(Path.GetFileName(path), (int)(seconds * 44100), 2, 44100, false);
                 result = Result.Success;
             }
             catch (FileNotFoundException) { result = Result.ConnectionError; error = "Cannot connect to destination host"; }
