@@ -439,8 +439,10 @@ namespace PatronLogo
                 {
                     foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
                     {
-                        foreach (var t in asm.GetTypes())
-                            if (t.Name == "RunManager") { runManagerType = t; break; }
+                        Type[] types;
+                        try { types = asm.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types; }
+                        foreach (var t in types)
+                            if (t != null && t.Name == "RunManager") { runManagerType = t; break; }
                         if (runManagerType != null) break;
                     }
                     if (runManagerType == null) return "";

@@ -4,6 +4,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using NAudio.Wave;
 using PatronLogo;
@@ -16,6 +17,10 @@ using Object = UnityEngine.Object;
 // The game's run manager and level, as the background reads them by reflection.
 public class Level : Object { }
 public class RunManager { public static RunManager instance; public Level levelCurrent; }
+// A type that fails to load, as a game assembly may hold, so the background must find RunManager
+// past it.
+[StructLayout(LayoutKind.Explicit)]
+struct Overlapping { [FieldOffset(0)] object reference; [FieldOffset(0)] long number; }
 
 public abstract class PluginTest : IDisposable
 {
