@@ -1,4 +1,4 @@
-// One short test a job of ../shared/JOBS.md, through the plug-in as its host loads it.
+// One short test for each job of the plug-in, through the plug-in as its host loads it.
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -11,7 +11,7 @@ using Xunit;
 public class JobTests : PluginTest
 {
     [Fact]
-    public void Job1_AwakeWritesEverySettingWithDefaultAndDescription()
+    public void AwakeWritesEverySettingWithDefaultAndDescription()
     {
         Load();
         var config = File.ReadAllText(ConfigPath);
@@ -23,7 +23,7 @@ public class JobTests : PluginTest
     }
 
     [Fact]
-    public void Job2_MenuLogoIsReplacedInLoadedScenesFor30sAndAfterEachSceneLoad()
+    public void MenuLogoIsReplacedInLoadedScenesFor30sAndAfterEachSceneLoad()
     {
         Load();
         var image = Add<Image>("Title");
@@ -53,7 +53,7 @@ public class JobTests : PluginTest
     }
 
     [Fact]
-    public void Job3_SplashLogoIsFittedToTheOriginalBoxTimesScale()
+    public void SplashLogoIsFittedToTheOriginalBoxTimesScale()
     {
         Load();
         var canvas = Add<Canvas>("Canvas");
@@ -74,7 +74,7 @@ public class JobTests : PluginTest
     }
 
     [Fact]
-    public void Job4_MeshTextureIsReplacedOnTheRenderersOwnMaterialCopy()
+    public void MeshTextureIsReplacedOnTheRenderersOwnMaterialCopy()
     {
         Load();
         var material = new Material { mainTexture = Texture("sign_logo") };
@@ -93,7 +93,7 @@ public class JobTests : PluginTest
     }
 
     [Theory, InlineData(true), InlineData(false)]
-    public void Job5_CandidatesAreLoggedOnceOnlyWhenLogCandidatesIsOn(bool on)
+    public void CandidatesAreLoggedOnceOnlyWhenLogCandidatesIsOn(bool on)
     {
         Load("[General]\nLogCandidates = " + on.ToString().ToLowerInvariant() + "\n");
         Add<Image>("Button").sprite = SpriteNamed("btn");
@@ -106,7 +106,7 @@ public class JobTests : PluginTest
     }
 
     [Fact]
-    public void Job6_BackgroundShowsInMenusWithFallingSpinningPicturesAndHidesElsewhere()
+    public void BackgroundShowsInMenusWithFallingSpinningPicturesAndHidesElsewhere()
     {
         Load("[Rain]\nCount = 4\nMinSpeed = 100\nMaxSpeed = 100\n");
         SceneManager.LoadScene("Main Menu");
@@ -140,7 +140,7 @@ public class JobTests : PluginTest
     }
 
     [Fact]
-    public void Job7_CameraModeDrawsInTheMainCameraAndRebindsWhenItChanges()
+    public void CameraModeDrawsInTheMainCameraAndRebindsWhenItChanges()
     {
         Load();
         SceneManager.LoadScene("Main Menu");
@@ -163,7 +163,7 @@ public class JobTests : PluginTest
     }
 
     [Fact]
-    public void Job8_CamerasRootCanvasesAndPlayingSourcesAreLoggedEachTimeTheBackgroundTurnsOn()
+    public void CamerasRootCanvasesAndPlayingSourcesAreLoggedEachTimeTheBackgroundTurnsOn()
     {
         Load();
         for (int shown = 0; shown < 2; shown++)
@@ -188,7 +188,7 @@ public class JobTests : PluginTest
     }
 
     [Fact]
-    public void Job9_MenuMusicLoadsTracksInNameOrderAndPlaysThemFadingInToVolume()
+    public void MenuMusicLoadsTracksInNameOrderAndPlaysThemFadingInToVolume()
     {
         Track("b.wav", 1);
         Track("a.wav", 1);
@@ -207,7 +207,7 @@ public class JobTests : PluginTest
     }
 
     [Fact]
-    public void Job10_GameMusicIsMutedWhileTheBackgroundShowsAndUnmutedWhenItHides()
+    public void GameMusicIsMutedWhileTheBackgroundShowsAndUnmutedWhenItHides()
     {
         Track("a.wav", 30);
         Load("[Music]\nMuteKeywords = music, ,\n");
